@@ -6,6 +6,7 @@ using SuperWebSocket;
 using SuperSocket.SocketBase;
 using SuperSocket.SocketBase.Config;
 using SuperSocket.SocketEngine;
+using CloseReason = SuperSocket.SocketBase.CloseReason;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Runtime.InteropServices;
