@@ -43,8 +43,16 @@ namespace SoftPhone.Tests
             string display = ":" + m_Xvfb.StandardOutput.ReadLine();
             m_CTI = Start("exec mono CTIServer.exe " + CTI_PORT + " > " + Folder + "/cti.out", bin, null);
             m_SoftPhone = Start("exec mono SoftPhone.exe > softphone.out 2>&1", Folder, display);
-            WaitForPort(CTI_PORT, true);
-            Connect();
+            try
+            {
+                WaitForPort(CTI_PORT, true);
+                Connect();
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
         }
 
         private static Process Start(string command, string folder, string display)
