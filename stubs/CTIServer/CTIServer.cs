@@ -121,8 +121,9 @@ namespace CTIServer
                     Dial(r[4], "4", r[9], r[6]);
                     break;
                 case "reconnectcall":
-                    Call held = s_Calls.FirstOrDefault(c => c.Held && (c.Id + "" == r[2] || c.Id + "" == r[4]));
-                    Clear(s_Calls.FirstOrDefault(c => !c.Held && (c.Id + "" == r[2] || c.Id + "" == r[4])));
+                    Call[] pair = { Find(r[2]), Find(r[4]) };
+                    Call held = pair.FirstOrDefault(c => c != null && c.Held);
+                    Clear(pair.FirstOrDefault(c => c != null && !c.Held));
                     Retrieve(held);
                     break;
                 case "transfercall":
@@ -146,9 +147,7 @@ namespace CTIServer
             switch (a[0])
             {
                 case "call":
-                    Call call = new Call { Id = s_NextCallId++, Other = a[1] };
-                    s_Calls.Add(call);
-                    Event(4, call, "ctype=" + Arg(a, 5, "1"), "uei=" + Arg(a, 2, ""), "uui=" + Arg(a, 3, ""), "queueDN=" + Arg(a, 4, ""));
+                    Event(4, NewCall(a[1]), "ctype=" + Arg(a, 5, "1"), "uei=" + Arg(a, 2, ""), "uui=" + Arg(a, 3, ""), "queueDN=" + Arg(a, 4, ""));
                     break;
                 case "answer":
                     Event(6, newest, "EventCause=22");
@@ -191,11 +190,17 @@ namespace CTIServer
 
         private static void Dial(string number, string ctype, string uei, string uui)
         {
-            Call call = new Call { Id = s_NextCallId++, Other = number };
-            s_Calls.Add(call);
+            Call call = NewCall(number);
             Event(13, call);
             Event(10, call, "CalledParty=" + number);
             Event(4, call, "ctype=" + ctype, "uei=" + uei, "uui=" + uui);
+        }
+
+        private static Call NewCall(string number)
+        {
+            Call call = new Call { Id = s_NextCallId++, Other = number };
+            s_Calls.Add(call);
+            return call;
         }
 
         private static void Clear(Call call)
