@@ -290,9 +290,11 @@ namespace SoftPhone.Tests
             {
                 run.Login();
                 run.Send(new { CMD = "IVRAUTH", TEL_NO = "01011112222", USER_ID = "7", CONTENTS = "1234" });
+                // The IVR answers once the request has reached the CTI.
+                for (int i = 0; i < 50 && !run.CTIOutput().Contains("pwdconfirm"); i++) Thread.Sleep(200);
+                Assert.Matches("pwdconfirm [0-9]+ 7 1 1234", run.CTIOutput());
                 run.Far("pwd OK");
                 AssertMessage(run.Expect("IVRAUTH"), "IVRAUTH", "0", "OK");
-                Assert.Matches("pwdconfirm [0-9]+ 7 1 1234", run.CTIOutput());
             }
         }
 
