@@ -162,9 +162,13 @@ namespace SoftPhone.Tests
             if (m_Socket != null) m_Socket.Close();
             // SoftPhone, and one that restarted itself, end with their X display.
             Process.Start("kill", m_Xvfb.Id.ToString()).WaitForExit();
+            m_CTI.StandardInput.Close();
             foreach (Process process in new[] { m_SoftPhone, m_CTI, m_Xvfb })
             {
-                if (!process.HasExited) process.Kill();
+                // Each ends by itself; one that doesn't is killed (it may still end in between).
+                try { if (!process.WaitForExit(5000)) process.Kill(); }
+                catch (System.ComponentModel.Win32Exception) { }
+                catch (InvalidOperationException) { }
                 process.WaitForExit();
             }
             WaitForPort(WEBSOCKET_PORT, false);
