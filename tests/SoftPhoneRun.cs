@@ -162,7 +162,7 @@ namespace SoftPhone.Tests
             if (m_Socket != null) m_Socket.Close();
             // SoftPhone, and one that restarted itself, end with their X display.
             Process.Start("kill", m_Xvfb.Id.ToString()).WaitForExit();
-            m_CTI.StandardInput.Close();
+            StopCTI();
             foreach (Process process in new[] { m_SoftPhone, m_CTI, m_Xvfb })
             {
                 // Each ends by itself; one that doesn't is killed (it may still end in between).
