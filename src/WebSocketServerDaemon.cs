@@ -40,6 +40,7 @@ namespace SoftPhone
         private static string strACWCode = "";
         private static string TENANT_NAME = "";
         private static string DNIS_NUMBER = ""; //대표전화번호
+        private static string strOrigin = ""; //CRM 페이지의 Origin
         private static string logLevel = "";
         private static string logFilePath = "";
         private static string logPreFix = "";
@@ -203,7 +204,7 @@ namespace SoftPhone
             m_ServerSocket.Setup(new RootConfig(), new ServerConfig
             {
                 Name = "Example SoftPhone",
-                Ip = "Any",
+                Ip = "127.0.0.1",
                 Port = nPort,
                 Mode = SocketMode.Async
             }, SocketServerFactory.Instance);
@@ -221,6 +222,7 @@ namespace SoftPhone
             strPrefix2 = iut.GetIniValue("SITE", "PREFIX2", "8");
             strAreaCode = iut.GetIniValue("SITE", "AREACD", "031");
             DNIS_NUMBER = iut.GetIniValue("SITE", "DNIS", "0200000000");
+            strOrigin = iut.GetIniValue("SITE", "ORIGIN", "");
 
             strCTIServerIP1 = iut.GetIniValue("CTI", "IPADDR_01", "172.17.0.13");
             strCTIServerPort1 = iut.GetIniValue("CTI", "PORT_01", "9709");
@@ -859,10 +861,15 @@ namespace SoftPhone
                 int nRet = nxCAPI3X.nxcapiconsultationcall(iGateId, iInvokeId++, System.Convert.ToInt32(ActiveCallId), ActiveDevice, telNo, 0, custNo, "", relayNum, contents, "", "");
 
                 Logger.log("CTI|ConsulationCall()|" + nRet);
+                if (nRet != 1)
+                {
+                    bSingleStepTransfer = false;
+                }
             }
             catch (Exception e)
             {
                 Logger.log("CTI|ConsulationCall()|" + e.Message);
+                bSingleStepTransfer = false;
                 Send(CONSULT, "1", "");
             }
         }
@@ -1586,6 +1593,7 @@ namespace SoftPhone
 
 				case cubeEK_Failed: 
 					strEvent = "cubeEK_Failed";
+                    bSingleStepTransfer = false;
                     if (HeldFlag == 0)
                     {
                         iGateId = nxCAPI3X.GateId;
@@ -1682,6 +1690,12 @@ namespace SoftPhone
         private void NewSessionConnected(WebSocketSession oSession)
         {
             Logger.log("New Session Connected! Connected Session Total Count ::: " + m_ServerSocket.SessionCount);
+            if (oSession.Origin != null && !oSession.Origin.Equals(strOrigin)) //CRM 페이지가 아닌 웹페이지는 거부
+            {
+                Logger.log("Origin Refused :: " + oSession.Origin);
+                oSession.Close();
+                return;
+            }
             m_Session = oSession;
         }
 

@@ -1,8 +1,13 @@
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Newtonsoft.Json.Linq;
+using WebSocketSharp;
 using Xunit;
 
 namespace SoftPhone.Tests
@@ -18,12 +23,33 @@ namespace SoftPhone.Tests
             if (text != null) Assert.Equal(text, (string)message["MESSAGE"]);
         }
 
+        // Whether SoftPhone answers a web page of that origin.
+        private static bool Answers(string origin)
+        {
+            using (WebSocket socket = new WebSocket("ws://127.0.0.1:" + SoftPhoneRun.WEBSOCKET_PORT + "/") { Origin = origin })
+            {
+                ManualResetEvent answered = new ManualResetEvent(false);
+                socket.Log.Output = (data, file) => { };
+                socket.OnMessage += (sender, e) => answered.Set();
+                socket.Connect();
+                socket.Send("{\"CMD\":\"LOG\",\"CONTENTS\":\"origin\"}");
+                return answered.WaitOne(3000);
+            }
+        }
+
         [Fact]
         public void Start_LogsThatTheServerListens()
         {
-            using (SoftPhoneRun run = new SoftPhoneRun())
+            using (SoftPhoneRun run = new SoftPhoneRun("ORIGIN=http://crm.test"))
             {
                 Assert.Contains("WebSocketServer Start Success!!", run.Log("SoftPhone_"));
+
+                // Only the CRM's page and this machine are taken.
+                Assert.False(Answers("http://foreign.test"));
+                Assert.True(Answers("http://crm.test"));
+                foreach (IPAddress address in NetworkInterface.GetAllNetworkInterfaces().SelectMany(i => i.GetIPProperties().UnicastAddresses)
+                    .Select(a => a.Address).Where(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a)))
+                    Assert.Throws<SocketException>(() => new TcpClient(address.ToString(), SoftPhoneRun.WEBSOCKET_PORT));
             }
         }
 
@@ -277,6 +303,9 @@ namespace SoftPhone.Tests
             using (SoftPhoneRun run = new SoftPhoneRun())
             {
                 run.Login();
+                // One whose consult fails leaves the next call ringing.
+                run.Send(new { CMD = "SINGLE_STEP_TRANSFER", CONSULT_TYPE = "0", TEL_NO = "6002", CUST_NO = "C100", CONTENTS = "memo", RELAYNUM = "7" });
+                AssertMessage(run.Expect("CONSULT"), "CONSULT", "1");
                 run.Answered("01011112222");
                 Consult(run, "SINGLE_STEP_TRANSFER");
                 AssertMessage(run.Expect("TRANSFER"), "TRANSFER", "0");

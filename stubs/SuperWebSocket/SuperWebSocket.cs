@@ -115,6 +115,11 @@ namespace SuperWebSocket
     {
         internal WebSocketServer Server;
 
+        public string Origin
+        {
+            get { return Context.Origin; }
+        }
+
         public void SendResponse(string message)
         {
             if (State == WebSocketState.Open) Send(message);
