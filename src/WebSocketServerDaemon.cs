@@ -199,7 +199,7 @@ namespace SoftPhone
         private const string CALL_TYPE_TRANSFER = "5";
         private const string CALL_TYPE_CONFERENCE = "6";	
 
-        public WebSocketServerDaemon(int nPort, object ocx, object evtOcx)
+        public WebSocketServerDaemon(int nPort, AxNXCAPI3XLib.AxNXCAPI3X ocx, AxNXCAPI3XLib.AxNXCAPI3XEvt evtOcx)
         {
             m_ServerSocket.Setup(new RootConfig(), new ServerConfig
             {
@@ -251,8 +251,8 @@ namespace SoftPhone
             logFilePath = iut.GetIniValue("EXT_OCX", "LOGPATH", "c:\\examplecti\\Logs\\");
             logPreFix = iut.GetIniValue("EXT_OCX", "LOGPFIX", "icapi_");
             //CSTA Control 설정
-            nxCAPI3X = (dynamic)ocx;
-            nxCAPI3XEvt = (dynamic)evtOcx;
+            nxCAPI3X = ocx;
+            nxCAPI3XEvt = evtOcx;
         }
 
         public void Run()
@@ -531,7 +531,7 @@ namespace SoftPhone
                 else
                 {
                     nxCAPI3X.GateId = 1;
-                    nxCAPI3X.LogTrace = (bool)true;
+                    nxCAPI3X.LogTrace = true;
                     nxCAPI3X.LogPath = logFilePath;
                     iGateId = nxCAPI3X.GateId;
                     nxCAPI3X.ServerName = strCTIServerIP1;          //회선정보 재조합 필요(장애를 위한)
