@@ -526,7 +526,7 @@ namespace SoftPhone
                 Logger.log(">>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>>");
                 if("T".Equals(USE_MODE)) //TEST MODE
                 {
-                    Send("INITCTI", "0");
+                    Send(INITCTI, "0");
                 }
                 else
                 {
@@ -984,13 +984,13 @@ namespace SoftPhone
                 iGateId = nxCAPI3X.GateId;
                 if (!strQueue01.Equals(""))
                 {
-                    nQueue01 = nxCAPI3X.nxcapiWaitCountGetX(iGateId, iInvokeId++, 1, (strQueue01)); //1-ACD, //2-VIVR
+                    nQueue01 = nxCAPI3X.nxcapiWaitCountGetX(iGateId, iInvokeId++, 1, strQueue01); //1-ACD, //2-VIVR
                     Logger.log("CTI|GetWaitCount()|Q1 " + strQueue01 + ":" + nQueue01);
                 }
 
                 if (!strQueue02.Equals(""))
                 {
-                    nQueue02 = nxCAPI3X.nxcapiWaitCountGetX(iGateId, iInvokeId++, 1, (strQueue02)); //1-ACD, //2-VIVR
+                    nQueue02 = nxCAPI3X.nxcapiWaitCountGetX(iGateId, iInvokeId++, 1, strQueue02); //1-ACD, //2-VIVR
                     Logger.log("CTI|GetWaitCount()|Q2 " + strQueue02 + ":" + nQueue02);
                 }
 
@@ -1001,7 +1001,7 @@ namespace SoftPhone
                     nQueue02 = rad.Next(0, 100);
                 }
 
-                tmpObj.Add("CMD", GETWAITCOUNT.ToString());
+                tmpObj.Add("CMD", GETWAITCOUNT);
                 tmpObj.Add("QUEUE01", nQueue01.ToString());
                 tmpObj.Add("QUEUE02", nQueue02.ToString());
                 tmpObj.Add("EVT_TIME", System.DateTime.Now.ToString("yyyyMMddHHmmss"));
@@ -1059,8 +1059,7 @@ namespace SoftPhone
                 Process[] p = Process.GetProcessesByName(processname);
                 if (p.Length > 0)    //실행되고 있는 경우
                 {
-                    String title = null;
-                    title = p[0].MainWindowTitle;
+                    String title = p[0].MainWindowTitle;
                     IntPtr window = FindWindow(null, title);
                     SetForegroundWindow(window);
                 }
@@ -1377,14 +1376,14 @@ namespace SoftPhone
                         TimeData = Util.GetNumericString(TimeData);
 
                         //Inbound / Outbound / 3자통화 구분
-                        if (!callType.Equals("2")) //Not Outbound
+                        if (!callType.Equals(CALL_TYPE_OUTBOUND)) //Not Outbound
                         {
                             if (HeldFlag == 0)
                             {
                                 OtherParty = nxCAPI3XEvt.OtherParty;
                                 tmpObj.Add("CMD", "RINGING");
                                 tmpObj.Add("CALL_TYPE", callType);
-                                if ("4".Equals(callType)) //통화중 Consult발신전화
+                                if (CALL_TYPE_CONSULT.Equals(callType)) //통화중 Consult발신전화
                                 {
                                     tmpObj.Add("TEL_NO", OtherParty);
                                     tmpObj.Add("CUST_NO", UUI);
@@ -1572,7 +1571,7 @@ namespace SoftPhone
 						CallRefId = nxCAPI3XEvt.CallRefID;
 						ActiveCallId = nxCAPI3XEvt.CallRefID;
 						ActiveDevice = MonitorParty;
-                        if ("3".Equals(nxCAPI3XEvt.LocalConnState)) //LocalConnState (1-initialize/2-start/3-setup-/4-Hold/5-Queued/6-Fail)
+                        if (cubeES_Connect.Equals(nxCAPI3XEvt.LocalConnState)) //LocalConnState (1-initialize/2-start/3-setup-/4-Hold/5-Queued/6-Fail)
                         {
                         }
                         else

@@ -5,9 +5,9 @@ namespace SoftPhone
 {
 	class Util
 	{
-		public static int PHONE_MASK = 1;
-		public static int NAME_MASK = 2;
-		public static int SSN_MASK = 3;
+		public const int PHONE_MASK = 1;
+		public const int NAME_MASK = 2;
+		public const int SSN_MASK = 3;
 
 		public static void Test()
 		{
@@ -93,16 +93,16 @@ namespace SoftPhone
 			{
 				switch (nMask)
 				{
-					case 1:
+					case PHONE_MASK:
 						if (nLength > 5) strRetVal = SetPhoneMasking(strMsg);
 						else strRetVal = strMsg;
 						break;
 
-					case 2:
+					case NAME_MASK:
 						strRetVal = SetNameMasking(strMsg);
 						break;
 
-					case 3:
+					case SSN_MASK:
 						strRetVal = SetSSNMasking(strMsg, '0');
 						break;
 				}
@@ -128,7 +128,7 @@ namespace SoftPhone
 
 			for (int i = 1; i < chs.Length; i++)
 				chs[i] = '*';
-			strCustName = new string(chs); ;
+			strCustName = new string(chs);
 
 			return strCustName;
 		}
