@@ -20,7 +20,7 @@ namespace SoftPhone
         private WebSocketServer m_ServerSocket = new WebSocketServer();
 
         [DllImport("user32", EntryPoint = "FindWindow")]
-        private static extern IntPtr FindWindow(string IPClassName, string IpWindowName);
+        private static extern IntPtr FindWindow(string lpClassName, string lpWindowName);
 
         [DllImport("User32", EntryPoint = "SetForegroundWindow")]
         private static extern bool SetForegroundWindow(IntPtr hWnd);
