@@ -12,9 +12,9 @@ using Xunit;
 
 namespace SoftPhone.Tests
 {
-    // One test a job of SoftPhone (shared/JOBS.md), then the rules that the jobs rest on. The CTI jobs run
-    // in mode O against the CTI server stand-in.
-    public class JobTests
+    // One test for each thing the CRM page has SoftPhone do, then the rules that these rest on. The CTI
+    // commands run in mode O against the CTI server stand-in.
+    public class SoftPhoneTests
     {
         private static void AssertMessage(JObject message, string cmd, string resultCode, string text = null)
         {
