@@ -53,8 +53,7 @@ namespace SuperWebSocket
 
         public bool Setup(RootConfig rootConfig, ServerConfig config, SocketServerFactory factory)
         {
-            IPAddress address = "Any".Equals(config.Ip) ? IPAddress.Any : IPAddress.Parse(config.Ip);
-            m_Server = new Sharp.WebSocketServer(address, config.Port);
+            m_Server = new Sharp.WebSocketServer(IPAddress.Parse(config.Ip), config.Port);
             m_Server.AddWebSocketService<WebSocketSession>("/", session => session.Server = this);
             return true;
         }
